@@ -123,7 +123,7 @@ internal sealed class SpkType21 : IDisposable
         data.CachedLower = index == 0 ? data.Summary.StartSecond : data.EpochTable[index - 1];
         data.CachedUpper = data.EpochTable[index];
         // The multiply is int arithmetic, so index times line size must stay within int range.
-        long recordStart = data.Summary.StartWord + index * data.DifferenceLineSize;
+        int recordStart = data.Summary.StartWord + index * data.DifferenceLineSize;
         data.CachedRecord = daf.ReadWords(recordStart, data.DifferenceLineSize);
     }
 
