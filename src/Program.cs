@@ -7,7 +7,7 @@ namespace EphemerisN16Generator;
 /// </summary>
 internal static class Program
 {
-    private static int Main(string[] args)
+    public static int Main(string[] args)
     {
         if (args.Length == 0)
         {
