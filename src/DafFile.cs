@@ -24,35 +24,45 @@ internal sealed class DafFile : IDisposable
     public DafFile(string path)
     {
         _stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.RandomAccess);
-        var fileRecord = ReadRecord(1);
-        var magic = Encoding.ASCII.GetString(fileRecord, 0, 8).TrimEnd().ToUpperInvariant();
-        if (!magic.StartsWith("DAF/", StringComparison.Ordinal) && magic != "NAIF/DAF")
+        // A failed check leaves no object to dispose, so the stream is closed here before the
+        // exception goes on.
+        try
         {
-            throw new InvalidDataException($"{Path.GetFileName(path)} is not a DAF/SPK file.");
+            var fileRecord = ReadRecord(1);
+            var magic = Encoding.ASCII.GetString(fileRecord, 0, 8).TrimEnd().ToUpperInvariant();
+            if (!magic.StartsWith("DAF/", StringComparison.Ordinal) && magic != "NAIF/DAF")
+            {
+                throw new InvalidDataException($"{Path.GetFileName(path)} is not a DAF/SPK file.");
+            }
+
+            // The number format is read before any integer, because ND, NI and the forward pointer at
+            // bytes 8, 12 and 76 depend on byte order.
+            var format = Encoding.ASCII.GetString(fileRecord, 88, 8).TrimEnd('\0', ' ');
+            _littleEndian = format switch
+            {
+                "LTL-IEEE" => true,
+                "BIG-IEEE" => false,
+                _ => throw new InvalidDataException($"Unsupported DAF number format: {format}")
+            };
+
+            var nd = ReadInt32(fileRecord.AsSpan(8, 4));
+            var ni = ReadInt32(fileRecord.AsSpan(12, 4));
+            // Summary and name offsets below assume exactly 2 doubles and 6 ints per summary.
+            if (nd != 2 || ni != 6)
+            {
+                throw new InvalidDataException($"Expected DAF ND=2 and NI=6, got ND={nd}, NI={ni}.");
+            }
+
+            _forwardRecord = ReadInt32(fileRecord.AsSpan(76, 4));
+            if (_forwardRecord <= 0)
+            {
+                throw new InvalidDataException("The DAF file has no summary record.");
+            }
         }
-
-        // The number format is read before any integer, because ND, NI and the forward pointer at
-        // bytes 8, 12 and 76 depend on byte order.
-        var format = Encoding.ASCII.GetString(fileRecord, 88, 8).TrimEnd('\0', ' ');
-        _littleEndian = format switch
+        catch
         {
-            "LTL-IEEE" => true,
-            "BIG-IEEE" => false,
-            _ => throw new InvalidDataException($"Unsupported DAF number format: {format}")
-        };
-
-        var nd = ReadInt32(fileRecord.AsSpan(8, 4));
-        var ni = ReadInt32(fileRecord.AsSpan(12, 4));
-        // Summary and name offsets below assume exactly 2 doubles and 6 ints per summary.
-        if (nd != 2 || ni != 6)
-        {
-            throw new InvalidDataException($"Expected DAF ND=2 and NI=6, got ND={nd}, NI={ni}.");
-        }
-
-        _forwardRecord = ReadInt32(fileRecord.AsSpan(76, 4));
-        if (_forwardRecord <= 0)
-        {
-            throw new InvalidDataException("The DAF file has no summary record.");
+            _stream.Dispose();
+            throw;
         }
     }
 

@@ -23,29 +23,39 @@ internal sealed class SpkType21 : IDisposable
     public SpkType21(string path)
     {
         daf = new DafFile(path);
-        var candidates = daf.ReadSummaries()
-            .Where(summary => summary.DataType == 21)
-            .OrderBy(summary => summary.StartSecond)
-            .ToArray();
-        if (candidates.Length == 0)
+        try
         {
-            // The constructor throws before returning, so nothing else can dispose the file it has
-            // just opened.
-            daf.Dispose();
-            throw new InvalidDataException(Path.GetFileName(path) + " contains no SPK type-21 segment.");
-        }
+            var candidates = daf.ReadSummaries()
+                .Where(summary => summary.DataType == 21)
+                .OrderBy(summary => summary.StartSecond)
+                .ToArray();
+            if (candidates.Length == 0)
+            {
+                // The constructor throws before returning, so nothing else can dispose the file it has
+                // just opened.
+                daf.Dispose();
+                throw new InvalidDataException(Path.GetFileName(path) + " contains no SPK type-21 segment.");
+            }
 
-        if (candidates.Any(summary => summary.Target != candidates[0].Target ||
-                                      summary.Center != NasaEphemeris.SunNaifId ||
-                                      summary.Frame != NasaEphemeris.FrameJ2000))
+            if (candidates.Any(summary => summary.Target != candidates[0].Target ||
+                                          summary.Center != NasaEphemeris.SunNaifId ||
+                                          summary.Frame != NasaEphemeris.FrameJ2000))
+            {
+                daf.Dispose();
+                throw new InvalidDataException("Expected one target in Sun-centered J2000 SPK type-21 segments.");
+            }
+
+            // The summaries are already ordered by start second, so FindSegment returns the earliest
+            // segment covering an epoch when segments overlap.
+            segments = candidates.Select(LoadSegmentDirectory).ToArray();
+        }
+        catch
         {
+            // A truncated file or a bad segment throws while reading; the file is closed the same
+            // way.
             daf.Dispose();
-            throw new InvalidDataException("Expected one target in Sun-centered J2000 SPK type-21 segments.");
+            throw;
         }
-
-        // The summaries are already ordered by start second, so FindSegment returns the earliest
-        // segment covering an epoch when segments overlap.
-        segments = candidates.Select(LoadSegmentDirectory).ToArray();
     }
 
     public double[] EvaluateJd(double jdTdb)
