@@ -31,9 +31,6 @@ internal sealed class SpkType21 : IDisposable
                 .ToArray();
             if (candidates.Length == 0)
             {
-                // The constructor throws before returning, so nothing else can dispose the file it has
-                // just opened.
-                daf.Dispose();
                 throw new InvalidDataException(Path.GetFileName(path) + " contains no SPK type-21 segment.");
             }
 
@@ -41,7 +38,6 @@ internal sealed class SpkType21 : IDisposable
                                           summary.Center != NasaEphemeris.SunNaifId ||
                                           summary.Frame != NasaEphemeris.FrameJ2000))
             {
-                daf.Dispose();
                 throw new InvalidDataException("Expected one target in Sun-centered J2000 SPK type-21 segments.");
             }
 
@@ -51,8 +47,8 @@ internal sealed class SpkType21 : IDisposable
         }
         catch
         {
-            // A truncated file or a bad segment throws while reading; the file is closed the same
-            // way.
+            // The constructor throws before returning, so nothing else can dispose the file it has
+            // just opened.
             daf.Dispose();
             throw;
         }
