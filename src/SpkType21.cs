@@ -78,12 +78,12 @@ internal sealed class SpkType21 : IDisposable
         return EvaluateRecord(et, segment, segment.CachedRecord!);
     }
 
-    private SegmentData LoadSegmentDirectory(DafSummary segment)
+    private SegmentData LoadSegmentDirectory(DafSummary summary)
     {
         // The last two words of a segment hold MAXDIM and the entry count; each difference line is
         // 4*MAXDIM+11 doubles, so MAXDIM 25 gives 111.
-        int maximumDimension = checked((int)daf.ReadWord(segment.EndWord - 1));
-        int entryCount = checked((int)daf.ReadWord(segment.EndWord));
+        int maximumDimension = checked((int)daf.ReadWord(summary.EndWord - 1));
+        int entryCount = checked((int)daf.ReadWord(summary.EndWord));
         int differenceLineSize = checked(4 * maximumDimension + 11);
         if (maximumDimension < 1 || maximumDimension > MaximumTerms || entryCount < 1)
         {
@@ -91,13 +91,13 @@ internal sealed class SpkType21 : IDisposable
         }
 
         // The epoch table follows directly after all difference lines in the segment.
-        var epochTable = daf.ReadWords(segment.StartWord + entryCount * differenceLineSize, entryCount);
+        var epochTable = daf.ReadWords(summary.StartWord + entryCount * differenceLineSize, entryCount);
         if (!IsStrictlyIncreasing(epochTable))
         {
             throw new InvalidDataException("SPK type-21 epoch table is not strictly increasing.");
         }
 
-        return new SegmentData(segment, maximumDimension, differenceLineSize, entryCount, epochTable);
+        return new SegmentData(summary, maximumDimension, differenceLineSize, entryCount, epochTable);
     }
 
     private SegmentData FindSegment(double et)
@@ -169,10 +169,10 @@ internal sealed class SpkType21 : IDisposable
             throw new InvalidDataException("SPK type-21 record has invalid integration orders.");
         }
 
-        var temp = new double[MaximumTerms + 2];
+        var shiftedStepRatios = new double[MaximumTerms + 2];
         var stepRatios = new double[MaximumTerms + 2];
         var interpolationTable = new double[MaximumTerms + 3];
-        temp[0] = 1.0;
+        shiftedStepRatios[0] = 1.0;
         double deltaT = et - record[0];
         double interpolationParameter = deltaT;
         int denominatorPointer = denominatorOrder - 2;
@@ -185,9 +185,9 @@ internal sealed class SpkType21 : IDisposable
                 throw new InvalidDataException("SPK type-21 step-size vector contains zero.");
             }
 
-            // temp builds the ratios (t-tl+g_(k-1))/g_k, while stepRatios keeps (t-tl)/g_k for the
-            // recurrence.
-            temp[index] = interpolationParameter / stepSize;
+            // shiftedStepRatios builds the ratios (t-tl+g_(k-1))/g_k, while stepRatios keeps
+            // (t-tl)/g_k for the recurrence.
+            shiftedStepRatios[index] = interpolationParameter / stepSize;
             stepRatios[index - 1] = deltaT / stepSize;
             interpolationParameter = deltaT + stepSize;
         }
@@ -209,7 +209,7 @@ internal sealed class SpkType21 : IDisposable
             for (int k = 1; k <= j; k++)
             {
                 interpolationTable[k + pointer - 1] =
-                    temp[k] * interpolationTable[k + i - 1] -
+                    shiftedStepRatios[k] * interpolationTable[k + i - 1] -
                     (stepRatios[k - 1] * interpolationTable[k + pointer - 1]);
             }
 
@@ -236,7 +236,7 @@ internal sealed class SpkType21 : IDisposable
         for (int order = 1; order <= j; order++)
         {
             interpolationTable[order + pointer - 1] =
-                temp[order] * interpolationTable[order + i - 1] -
+                shiftedStepRatios[order] * interpolationTable[order + i - 1] -
                 (stepRatios[order - 1] * interpolationTable[order + pointer - 1]);
         }
 
