@@ -12,7 +12,7 @@ internal sealed record TestSegment(
     double[][] Records,
     double[] Epochs,
     int Target = 2000001,
-    int Center = 10,
+    int Center = NasaEphemeris.SunNaifId,
     int DataType = 21);
 
 /// <summary>
@@ -73,7 +73,7 @@ internal static class SpkFileWriter
             var summary = 1024 + 24 + i * 40;
             Put(file, summary, BitConverter.GetBytes(segment.StartSecond), bigEndian);
             Put(file, summary + 8, BitConverter.GetBytes(segment.EndSecond), bigEndian);
-            int[] ints = { segment.Target, segment.Center, 1, segment.DataType, startWord, FirstDataWord + words.Count - 1 };
+            int[] ints = { segment.Target, segment.Center, NasaEphemeris.FrameJ2000, segment.DataType, startWord, FirstDataWord + words.Count - 1 };
             for (var k = 0; k < ints.Length; k++)
             {
                 Put(file, summary + 16 + k * 4, BitConverter.GetBytes(ints[k]), bigEndian);
