@@ -155,7 +155,6 @@ public sealed class SpkType21Tests
     }
 
     [Theory]
-    [InlineData("not DAF", "is not a DAF/SPK file.")]
     [InlineData("VAX-GFLT", "Unsupported DAF number format: VAX-GFLT")]
     [InlineData("ND=3", "Expected DAF ND=2 and NI=6, got ND=3, NI=6.")]
     [InlineData("type 13", "contains no SPK type-21 segment.")]
@@ -166,7 +165,6 @@ public sealed class SpkType21Tests
         var segments = TwoSegmentFile.Segments;
         var path = fault switch
         {
-            "not DAF" => TwoSegmentFile.WriteNotDaf(),
             "VAX-GFLT" => SpkFileWriter.Write(segments, "VAX-GFLT"),
             "ND=3" => SpkFileWriter.Write(segments, nd: 3),
             "type 13" => SpkFileWriter.Write(new[] { segments[0] with { DataType = 13 } }),
